@@ -35,7 +35,7 @@ if(-not $best){throw 'No physical IPv4 gateway'}
     {
         // Do not remove routes already present in the running Windows session.
         Configuration.ValidateEndpoint(host + ":51820");
-        var list = new List<string> { "203.0.113.20", host };
+        var list = new List<string> { "203.0.113.50", host };
         if (extra is not null) list.AddRange(extra);
         // At most 48 distinct destinations, matching the handoff journal limit.
         destinations = list.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();

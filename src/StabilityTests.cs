@@ -169,7 +169,7 @@ internal static class StabilityTests
             // The order matters: the primary origin comes first and the NL mirror second. Both
             // must be HTTPS and end in the updates path.
             ok(Distribution.WindowsUpdateOrigins.Select(o => new Uri(o).Host)
-                   .SequenceEqual(["service.example", "nl.service.example"]) &&
+                   .SequenceEqual(["vendor.example", "nl.vendor.example"]) &&
                 Distribution.WindowsUpdateOrigins.All(o => o.StartsWith("https://") &&
                 o.EndsWith("/updates/windows/")), "Windows updates fall back to the NL mirror");
             var manifest = new WindowsUpdates.Manifest("9.0.0", 2048L, new string('a', 64),
