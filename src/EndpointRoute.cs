@@ -123,12 +123,13 @@ if(-not $best){throw 'No physical IPv4 gateway'}
             var quotedHost = host.Replace("'", "''");
             // Reconnect/DHCP change can move the upstream interface index. Replace all routes
             // owned by this session and ensure the current upstream path explicitly.
-            await Shell($$"""
+            var answer = await Shell($$"""
             $ErrorActionPreference='Stop'
             $match=@(Get-NetRoute -DestinationPrefix '{{quotedHost}}/32' -ErrorAction SilentlyContinue | Where-Object { $_.InterfaceIndex -eq {{index}} -and $_.NextHop -eq '{{gateway}}' })
             if($match.Count -eq 0){ New-NetRoute -DestinationPrefix '{{quotedHost}}/32' -InterfaceIndex {{index}} -NextHop '{{gateway}}' -RouteMetric 1 -PolicyStore ActiveStore | Out-Null; 'created' }else{'existing'}
             """, ct, timeoutMs);
-            if (!owned.Any(r => r.index == index && r.gateway == gateway && r.host.Equals(host, StringComparison.OrdinalIgnoreCase))) owned.Add((index, gateway, host));
+            // Only a route this call created is owned; one that already existed stays the user's.
+            if (answer.Trim() == "created" && !owned.Any(r => r.index == index && r.gateway == gateway && r.host.Equals(host, StringComparison.OrdinalIgnoreCase))) owned.Add((index, gateway, host));
         }
         // Removal happens after new routes exist, so traffic to servers always has a path during a
         // gateway change.

@@ -133,7 +133,13 @@ sealed class Hotspot : IDisposable
                     Passphrase = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16))
                 }).AsTask().GetAwaiter().GetResult();
                 var result = h.manager.StartTetheringAsync().AsTask().GetAwaiter().GetResult();
-                if (result.Status != TetheringOperationStatus.Success) throw new IOException("Recovery activation failed: " + result.Status);
+                // A hotspot that never came up leaves nothing to stop, so the earlier settings go
+                // back at once.
+                if (result.Status != TetheringOperationStatus.Success)
+                {
+                    h.manager.ConfigureAccessPointAsync(prior).AsTask().GetAwaiter().GetResult();
+                    throw new IOException("Recovery activation failed: " + result.Status);
+                }
                 h.owned = true;
                 h.StopCore();
                 if (h.CleanupWarning != null) throw new IOException(h.CleanupWarning);
@@ -348,7 +354,9 @@ sealed class Hotspot : IDisposable
         }
         // A start call still in flight is awaited (up to 12 seconds) before stopping, so the stop
         // is not issued while Windows is still turning the hotspot on.
-        if (pendingStart is { IsCompleted: false }) pendingStart.WaitAsync(TimeSpan.FromSeconds(12)).GetAwaiter().GetResult();
+        // A start that is still pending after that, or fails, is only logged, and the stop goes on.
+        if (pendingStart is { IsCompleted: false })
+            try { pendingStart.WaitAsync(TimeSpan.FromSeconds(12)).GetAwaiter().GetResult(); } catch (Exception e) { Trace("Pending start: " + e); }
         // Order matters: firewall/DHCP rules go first, then sharing settings are restored, then
         // the radio stops, and ownership is cleared last. If stopping the radio throws, ownership
         // stays set, so a later Stop retries.

@@ -6,7 +6,7 @@ namespace AlmeRia;
 
 /// <summary>
 /// Opens nothing itself; it adds permit filters to the engine reserved by ReserveBeforeTunnel and
-/// removes them on Dispose. gate serializes reservation and removal.
+/// removes them on Dispose. gate serializes reservation, addition and removal.
 /// </summary>
 internal sealed class HotspotDhcp : IDisposable
 {
@@ -207,6 +207,7 @@ internal sealed class HotspotDhcp : IDisposable
         // and the subnet written below becomes 0xC0A88900.
         uint mask = uint.MaxValue << (32 - ip.PrefixLength);
         IntPtr interfaceLuid = IntPtr.Zero, localRange = IntPtr.Zero;
+        Monitor.Enter(gate);
         try
         {
             // All filters are added in one transaction, so a failure leaves none of them behind.
@@ -263,6 +264,7 @@ internal sealed class HotspotDhcp : IDisposable
         {
             if (localRange != IntPtr.Zero) Marshal.FreeHGlobal(localRange);
             if (interfaceLuid != IntPtr.Zero) Marshal.FreeHGlobal(interfaceLuid);
+            Monitor.Exit(gate);
         }
     }
 

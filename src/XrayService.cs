@@ -282,7 +282,7 @@ Set-DnsClientServerAddress -InterfaceIndex $i -ServerAddresses @('1.1.1.1','1.0.
             // Startup can take up to 8 seconds for the old adapter to go, 15 seconds for the new
             // one and 30 seconds for the shell commands, which is more than the default service
             // start timeout.
-            RequestAdditionalTime(45000);
+            RequestAdditionalTime((8 + 15 + 30) * 1000);
             var rules = Bypass.Load(Bypass.ServicePath);
             endpointRoute = new EndpointRoute(endpointHost, rules.RouteHosts.Concat(FallbackEntries(config)));
             // The endpoint routes are set before xray starts, so traffic to the server keeps using
