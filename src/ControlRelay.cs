@@ -57,7 +57,7 @@ internal sealed class ControlRelay : IDisposable
         if (diagnostic) security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
         while (!stop.IsCancellationRequested)
         {
-            int transientFailures = 0;
+            var transientFailure = false;
             try
             {
                 // One instance with FirstPipeInstance makes creation fail if another process
@@ -87,8 +87,8 @@ internal sealed class ControlRelay : IDisposable
                 await Write(pipe, response, deadline.Token);
             }
             catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
-            catch { transientFailures = 1; }
-            if (transientFailures != 0) { try { await Task.Delay(TimeSpan.FromMilliseconds(200), stop.Token); } catch (OperationCanceledException) { return; } }
+            catch { transientFailure = true; }
+            if (transientFailure) { try { await Task.Delay(TimeSpan.FromMilliseconds(200), stop.Token); } catch (OperationCanceledException) { return; } }
         }
     }
     /// <summary>
