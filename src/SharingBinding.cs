@@ -82,7 +82,7 @@ static class SharingBinding {
         internal void Enable(Entry entry) {
             for (var attempt = 0;; attempt++) {
                 try { Call(Configs[entry.Id], "EnableSharing", entry.Type); return; }
-                catch (System.Runtime.InteropServices.COMException x) when (x.HResult == -2147220991) {
+                catch (System.Runtime.InteropServices.COMException x) when (x.HResult == unchecked((int)0x80040201)) {
                     using var recovered = new Connections();
                     if (recovered.Enabled().Contains(entry)) return;
                     if (attempt >= 2) throw new IOException(
