@@ -302,11 +302,11 @@ internal sealed class HotspotDhcp : IDisposable
     /// </summary>
     private void Add(Condition[] values, string name)
     {
-        IntPtr result = Marshal.AllocHGlobal(Marshal.SizeOf<Condition>() * values.Length);
+        IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf<Condition>() * values.Length);
         try
         {
             for (int index = 0; index < values.Length; index++)
-                Marshal.StructureToPtr(values[index], result + (index *
+                Marshal.StructureToPtr(values[index], buffer + (index *
                     Marshal.SizeOf<Condition>()), false);
             foreach (string layer in new[]
                  {
@@ -319,14 +319,14 @@ internal sealed class HotspotDhcp : IDisposable
                     key = Guid.NewGuid(), display = new Display { name = name },
                     flags = 8, layer = new(layer),
                     subLayer = reservedLayer, weight = new Value { type = 1, data = 15 },
-                    count = (uint)values.Length, conditions = result, action = 0x1002
+                    count = (uint)values.Length, conditions = buffer, action = 0x1002
                 };
                 Check(FwpmFilterAdd0(engine, ref filter, IntPtr.Zero, out ulong id));
                 // An id is recorded only after its add succeeds.
                 filterIds.Add(id);
             }
         }
-        finally { Marshal.FreeHGlobal(result); }
+        finally { Marshal.FreeHGlobal(buffer); }
     }
 
     /// <summary>
